@@ -12,7 +12,7 @@ namespace DBUpdater.Biz
     /// One change script file to be run against a database instance, shown in a UI list by its file
     /// name.
     /// </summary>
-    public class UpdateItem : IAgileControlDetails
+    public class UpdateItem : IAgileControlDetails, IComparable
     {
         #region Private Members
 
@@ -98,6 +98,14 @@ namespace DBUpdater.Biz
             DatabaseVersion databaseVersion = DatabaseVersion.GetCurrentVersion(database, transaction);
             DatabaseVersionScriptsRun dbScriptRun = DatabaseVersionScriptsRun.Build(database, databaseVersion, ChangeScript.Name);
             dbScriptRun.Save(transaction);
+        }
+
+        /// <summary>
+        /// Orders by change script file name, ordinal, so scripts run in name order.
+        /// </summary>
+        public int CompareTo(object obj)
+        {
+            return string.CompareOrdinal(ChangeScript.Name, ((UpdateItem)obj).ChangeScript.Name);
         }
 
         #endregion //End Methods

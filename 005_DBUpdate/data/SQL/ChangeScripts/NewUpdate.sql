@@ -1,0 +1,1 @@
+UPDATE DatabaseVersionScriptsRun SET ScriptName = 'NewNameForTest' WHERE DatabaseVersionScriptsRunID = 101

@@ -1,0 +1,1 @@
+UPDATE DatabaseVersion SET BuildVersion = BuildVersion WHERE DatabaseVersionID = 0
