@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace Agile.Domain.Model {
     public class Invoice<TRecipient, TIssuer, TConcept> {
+        public Invoice() {
+            Lines = new List<InvoiceLine<TConcept>>();
+        }
         public virtual IssuerInfo<TIssuer> IssuerInfo { get; set; }
         public virtual RecipientInfo<TRecipient> RecipientInfo { get; set; }
         public virtual DateTime? DueDate { get; set; }

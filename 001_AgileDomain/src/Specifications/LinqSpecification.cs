@@ -103,7 +103,9 @@ namespace Agile.Domain.Specifications
 		/// <returns></returns>
 		public static LinqSpecification<T> operator !(LinqSpecification<T> specification)
 		{
-			// Keeps the original parameters, so the negated body needs no rewriting.
+			// Keeps the original parameters, so the negated body needs no rewriting. Wrapped first,
+			// as & and | do, so Body and Parameters come from one read of MatchingCriteria.
+			specification = new LinqAdHocSpecification<T>(specification.MatchingCriteria);
 			return new LinqAdHocSpecification<T>(Expression.Lambda<Func<T, bool>>(Expression.Not(specification.MatchingCriteria.Body),
 				specification.MatchingCriteria.Parameters));
 		}

@@ -1,0 +1,4 @@
+namespace Agile.Domain.Model {
+    public abstract class Entity : EntityWithTypedId<int> {
+    }
+}

@@ -1,0 +1,4 @@
+namespace Agile.Domain.Model {
+    public class Province : Entity {
+    }
+}
