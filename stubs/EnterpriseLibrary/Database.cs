@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Practices.EnterpriseLibrary.Data (Enterprise Library, which no package
 // registry serves): only the members that this project calls, handing on to ADO.NET through the
 // provider that the .config's connection string names.
+using System;
 using System.Data;
 using System.Data.Common;
 
@@ -77,26 +78,22 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public int ExecuteNonQuery(DbCommand command)
         {
-            using (DbConnection connection = Open(command))
-                return command.ExecuteNonQuery();
+            return ExecuteNonQuery(command, null);
         }
 
         public int ExecuteNonQuery(DbCommand command, DbTransaction transaction)
         {
-            Enlist(command, transaction);
-            return command.ExecuteNonQuery();
+            return Execute(command, transaction, c => c.ExecuteNonQuery());
         }
 
         public object ExecuteScalar(DbCommand command)
         {
-            using (DbConnection connection = Open(command))
-                return command.ExecuteScalar();
+            return ExecuteScalar(command, null);
         }
 
         public object ExecuteScalar(DbCommand command, DbTransaction transaction)
         {
-            Enlist(command, transaction);
-            return command.ExecuteScalar();
+            return Execute(command, transaction, c => c.ExecuteScalar());
         }
 
         public DataSet ExecuteDataSet(CommandType commandType, string commandText)
@@ -111,14 +108,12 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public DataSet ExecuteDataSet(DbCommand command)
         {
-            using (DbConnection connection = Open(command))
-                return Fill(command);
+            return ExecuteDataSet(command, null);
         }
 
         public DataSet ExecuteDataSet(DbCommand command, DbTransaction transaction)
         {
-            Enlist(command, transaction);
-            return Fill(command);
+            return Execute(command, transaction, Fill);
         }
 
         private DbCommand CreateCommand(CommandType commandType, string commandText)
@@ -135,23 +130,28 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             parameter.ParameterName = name;
             if (dbType != DbType.Object) parameter.DbType = dbType;
             parameter.Direction = direction;
-            parameter.Value = value ?? System.DBNull.Value;
+            parameter.Value = value ?? DBNull.Value;
             if (size > 0) parameter.Size = size;
             command.Parameters.Add(parameter);
         }
 
-        private DbConnection Open(DbCommand command)
+        /// <summary>
+        /// Runs the command in the transaction, or else on a connection of its own.
+        /// </summary>
+        private T Execute<T>(DbCommand command, DbTransaction transaction, Func<DbCommand, T> execute)
         {
-            DbConnection connection = CreateConnection();
-            connection.Open();
-            command.Connection = connection;
-            return connection;
-        }
-
-        private static void Enlist(DbCommand command, DbTransaction transaction)
-        {
-            command.Connection = transaction.Connection;
-            command.Transaction = transaction;
+            if (transaction != null)
+            {
+                command.Connection = transaction.Connection;
+                command.Transaction = transaction;
+                return execute(command);
+            }
+            using (DbConnection connection = CreateConnection())
+            {
+                connection.Open();
+                command.Connection = connection;
+                return execute(command);
+            }
         }
 
         private DataSet Fill(DbCommand command)
