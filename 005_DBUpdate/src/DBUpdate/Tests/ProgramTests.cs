@@ -68,9 +68,9 @@ namespace DBUpdate.Tests
 		[Test]
 		public void RunsNewScriptsInNameOrderOnce()
 		{
-			Write("SQL/ChangeScripts/002_Fill.sql", "INSERT INTO T" + _id + " (Id) VALUES (1)");
-			Write("SQL/ChangeScripts/001_Create.sql", "CREATE TABLE T" + _id + " (Id INT)");
-			Write("SQL/ChangeScripts/_nonTransactional/003_Fill.sql", "INSERT INTO T" + _id + " (Id) VALUES (2)");
+			Write("SQL/ChangeScripts/002_Fill" + _id + ".sql", "INSERT INTO T" + _id + " (Id) VALUES (1)");
+			Write("SQL/ChangeScripts/001_Create" + _id + ".sql", "CREATE TABLE T" + _id + " (Id INT)");
+			Write("SQL/ChangeScripts/_nonTransactional/003_Fill" + _id + ".sql", "INSERT INTO T" + _id + " (Id) VALUES (2)");
 
 			string output;
 			Assert.AreEqual(0, Run(out output, "/eDevelopment", "/d" + _root.FullName), output);
@@ -83,8 +83,8 @@ namespace DBUpdate.Tests
 		[Test]
 		public void AFailingScriptIsRolledBack()
 		{
-			Write("SQL/ChangeScripts/001_Create.sql", "CREATE TABLE T" + _id + " (Id INT)");
-			string failing = Write("SQL/ChangeScripts/002_Fail.sql", "INSERT INTO NoSuchTable" + _id + " (Id) VALUES (1)");
+			Write("SQL/ChangeScripts/001_Create" + _id + ".sql", "CREATE TABLE T" + _id + " (Id INT)");
+			string failing = Write("SQL/ChangeScripts/002_Fail" + _id + ".sql", "INSERT INTO NoSuchTable" + _id + " (Id) VALUES (1)");
 
 			string output;
 			Assert.AreNotEqual(0, Run(out output, "/d" + _root.FullName));
