@@ -33,7 +33,7 @@ namespace Agile.Domain
 		/// <returns>Indique que element a ete trouve</returns>
 		public bool Remove(IEntityWithTypedId<TId> o)
 		{
-			return Remove(o.GetType(), o);
+			return o != null && Remove(o.GetType(), o);
 		}
 
 		/// <summary>

@@ -70,6 +70,12 @@ namespace Agile.Domain.Tests
 			cached.Delete(bob);
 			CollectionAssert.AreEqual(new[] { "Other" }, Names(people));
 			CollectionAssert.AreEqual(new[] { "Ann" }, Names(cached.GetAll()));
+
+			var changed = new Person { Id = 1, Name = "Changed" };
+			cached.Update(changed);
+			Assert.AreSame(changed, cached.Get(1));
+			cached.Save(amy);
+			CollectionAssert.AreEqual(new[] { "Amy", "Changed" }, Names(cached.GetAll()));
 		}
 
 		[Test]
@@ -124,6 +130,7 @@ namespace Agile.Domain.Tests
 			var map = new IdentityMap();
 			map.Add(ann);
 			Assert.IsNull(map.Find<Person>(2), "no fetcher gives null");
+			Assert.IsFalse(map.Remove<Person>(2));
 			Assert.IsTrue(map.Remove<Person>(1));
 			Assert.IsNull(map.Find<Person>(1));
 			Assert.IsFalse(map.Remove(ann));

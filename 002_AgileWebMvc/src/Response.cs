@@ -64,7 +64,7 @@ namespace Agile.Web.Mvc {
         /// </summary>
         [JsonProperty(PropertyName = "errors", NullValueHandling = NullValueHandling.Ignore)]
         [XmlElement("errors")]
-        [DataMember(Name = "result", EmitDefaultValue = false)]
+        [DataMember(Name = "errors", EmitDefaultValue = false)]
         public object Errors {
             get { return errors; }
             protected set { errors = value; }

@@ -39,8 +39,7 @@ namespace Agile.Domain.PersistenceSupport {
         }
 
         void ICollection<T>.Add(T item) {
-            // Saved through the inner repository first; a cache entry is added only if that Id is
-            // not cached yet.
+            // Saved through the inner repository first, which also refreshes the cache entry.
             SaveOrUpdate(item);
             if (!_cache.Contains(item.Id))
                 _cache.SetValue(item.Id, item);
@@ -101,19 +100,21 @@ namespace Agile.Domain.PersistenceSupport {
         }
 
         /// <summary>
-        /// Save, SaveOrUpdate and Update only write through; the cache keeps whatever it already
-        /// holds for that Id.
+        /// Save, SaveOrUpdate and Update write through, then cache the value under its Id.
         /// </summary>
         public void Save(T value) {
             InnerRepository.Save(value);
+            _cache.SetValue(value.Id, value);
         }
 
         public void SaveOrUpdate(T value) {
             InnerRepository.SaveOrUpdate(value);
+            _cache.SetValue(value.Id, value);
         }
 
         public void Update(T value) {
             InnerRepository.Update(value);
+            _cache.SetValue(value.Id, value);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace Agile.Domain.PersistenceSupport {
         }
 
         public bool IsReadOnly {
-            get { return true; }
+            get { return false; }
         }
 
         #endregion

@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using Agile.Common;
 using Agile.Common.Environments;
 using Agile.DataAccess;
@@ -309,15 +310,10 @@ namespace DBUpdater.Biz
 
 		private string[] SplitGOStatements(string allSqlToRun)
 		{
-			// Only a GO at the start of a line is matched, in upper or all lower case; a
-			// mixed-case "Go" is not split.
-			const string goDelimiter = "\r\nGO";
-			const string customDelimiter = "~";
-			string customizedString = allSqlToRun.Replace(goDelimiter, customDelimiter);
-			customizedString = customizedString.Replace(goDelimiter.ToLower(),customDelimiter);
-
-			// Every "~" in the script also splits it, including one inside string literals.
-			return customizedString.Split(customDelimiter.ToCharArray());
+			// Only a GO that stands alone at the start of a line is matched, in upper or all lower
+			// case; a mixed-case "Go" or a word such as GOTO is not split.
+			const string goDelimiter = @"\r\n(?:GO|go)(?=\s|$)";
+			return Regex.Split(allSqlToRun, goDelimiter);
 		}
 
 		public void LoadScriptsAlreadyRun(Database database, SqlTransaction transaction)
@@ -356,14 +352,14 @@ namespace DBUpdater.Biz
 			if (subDirectory.Name == "SQL")
 			{
 				System.Diagnostics.Debug.WriteLine("Found SQL Directory: " + subDirectory.FullName);
+				currentDatabasePrefix = null;
 				Files.GoThroughFilesIn(subDirectory,new Files.PerformActionOnFile(this.LoadDatabaseInstancePrefixName));
 			}
 		}
 
 		private void LoadDatabaseInstancePrefixName(FileInfo file)
 		{
-			// The prefix persists across later files and folders until another prefix file is
-			// read.
+			// The prefix holds for the rest of this SQL folder's files once its prefix file is read.
 			if (file.Name == "DatabaseInstanceNamePrefix.txt")
 				currentDatabasePrefix = Files.GetFileContents(file);
 

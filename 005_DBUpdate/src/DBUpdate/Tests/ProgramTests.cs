@@ -68,8 +68,9 @@ namespace DBUpdate.Tests
 		[Test]
 		public void RunsNewScriptsInNameOrderOnce()
 		{
-			Write("SQL/ChangeScripts/002_Fill" + _id + ".sql", "INSERT INTO T" + _id + " (Id) VALUES (1)");
-			Write("SQL/ChangeScripts/001_Create" + _id + ".sql", "CREATE TABLE T" + _id + " (Id INT)");
+			Write("SQL/ChangeScripts/002_Fill" + _id + ".sql",
+				"INSERT INTO T" + _id + " (Id, GOODS) VALUES (1, 'a~b')\r\nGO\r\nINSERT INTO T" + _id + " (Id) VALUES (4)");
+			Write("SQL/ChangeScripts/001_Create" + _id + ".sql", "CREATE TABLE T" + _id + " (Id INT,\r\nGOODS NVARCHAR(10))");
 			Write("SQL/ChangeScripts/_nonTransactional/003_Fill" + _id + ".sql", "INSERT INTO T" + _id + " (Id) VALUES (2)");
 
 			string output;

@@ -89,5 +89,18 @@ namespace DBUpdater.Tests
 				ApplicationEnvironment.GetInstance().ClearCache();
 			}
 		}
+
+		[Test]
+		public void EachSQLFolderTakesItsOwnPrefix()
+		{
+			Write("Zoo/SQL/A_ReadMe.txt", "");
+			Write("Zoo/SQL/DatabaseInstanceNamePrefix.txt", "Zoo");
+			Write("Zoo/SQL/ChangeScripts/006_Animals.sql", "");
+			DatabaseUpdater dbu = DatabaseUpdater.Build(this);
+			dbu.LoadChangeScriptsFrom(_root.GetDirectories("Shop")[0]);
+			dbu.LoadChangeScriptsFrom(_root.GetDirectories("Zoo")[0]);
+
+			Assert.AreEqual("ZooTest", dbu.AllChangeScripts["006_Animals.sql"].DatabaseInstance);
+		}
 	}
 }
